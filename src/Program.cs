@@ -4,7 +4,6 @@ using System.IO;
 using Microsoft.Win32;
 using System.Diagnostics;
 using System.Threading;
-using ElreRia.UpgradePackage.DATA;
 
 namespace ElreRia.UpgradePackage
 {

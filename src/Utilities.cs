@@ -8,7 +8,6 @@ using System.ServiceProcess;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using Microsoft.Win32;
-using ElreRia.UpgradePackage.DATA;
 using System.Security.Cryptography;
 using ElreRia.UpgradePackage.Helpers;
 
