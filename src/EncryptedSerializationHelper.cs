@@ -20,7 +20,7 @@ namespace ElreRia.UpgradePackage
         static EncryptedSerializationHelper()
         {
             _ssIV = new SecureString();
-            string iv = "<ENCRYPTION_IV_BASE64>";
+            string iv = "irRWMPG5BGAIjkFDLxPfow==";
             for (int i = 0; i < iv.Length; i++)
             {
                 char ss = iv[i];
@@ -28,7 +28,7 @@ namespace ElreRia.UpgradePackage
             }
 
             _ssKey = new SecureString();
-            string key = "<ENCRYPTION_KEY_BASE64>";
+            string key = "vri74qh0HwbUwwlqjV4BmFjaqir8ifpczVAFk2owIDc=";
             for (int i = 0; i < key.Length; i++)
             {
                 char ss = key[i];
@@ -142,7 +142,7 @@ namespace ElreRia.UpgradePackage
 
         static SecureString _ssIV;
         static SecureString _ssKey;
-        static string _iv = "<ENCRYPTION_IV_BASE64>";
-        static string _key = "<ENCRYPTION_KEY_BASE64>";
+        static string _iv = "irRWMPG5BGAIjkFDLxPfow==";
+        static string _key = "vri74qh0HwbUwwlqjV4BmFjaqir8ifpczVAFk2owIDc=";
     }
 }
