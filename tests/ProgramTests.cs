@@ -1,0 +1,41 @@
+using System.Reflection;
+using System.Windows.Forms;
+using Microsoft.Win32;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace ElreRia.UpgradePackage.Tests
+{
+    public class ProgramTests
+    {
+        private static object Invoke(string method)
+        {
+            return typeof(Program).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, null);
+        }
+
+        [Fact]
+        public void FrameworkIsFoundOnlyWhenThePolicyKeyHoldsAValue()
+        {
+            Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\Microsoft\.NETFramework", false);
+            Assert.False((bool)Invoke("CheckInstallFramework"));
+
+            RegistryKey policy = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\.NETFramework\policy\v4.0");
+            Assert.False((bool)Invoke("CheckInstallFramework"));
+
+            policy.SetValue("30319", "30319-30319");
+            Assert.True((bool)Invoke("CheckInstallFramework"));
+        }
+
+        [Fact]
+        public void InstallBranchRegistersSetupInRunOnce()
+        {
+            RegistryKey runOnce = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\RunOnce");
+            runOnce.DeleteValue("GRASP ERP", false);
+
+            Invoke("SetRunItem");
+
+            Assert.Equal(Application.StartupPath + "\\setup.exe", runOnce.GetValue("GRASP ERP"));
+        }
+    }
+}
