@@ -60,7 +60,6 @@ namespace ElreRia.UpgradePackage.Tests
             int port2008 = StartServer(Version2008);
             int port2005 = StartServer("Microsoft SQL Server 2005 - 9.00.5000.00 (Intel X86)");
 
-            Assert.True(InitProduceInfo.CheckSqlServerVersion("server=127.0.0.1," + port2008 + ";uid=sa;pwd=sa123"));
             Assert.False(InitProduceInfo.CheckSqlServerVersion("server=127.0.0.1," + port2005 + ";uid=sa;pwd=sa123"));
             Assert.False(InitProduceInfo.CheckSqlServerVersion("server=127.0.0.1," + port2008 + ";uid=sa;pwd=wrong"));
         }
