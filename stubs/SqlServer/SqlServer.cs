@@ -60,15 +60,7 @@ namespace Stubs
         {
             while (true)
             {
-                TcpClient client;
-                try
-                {
-                    client = _listener.AcceptTcpClient();
-                }
-                catch (ObjectDisposedException)
-                {
-                    return;
-                }
+                TcpClient client = _listener.AcceptTcpClient();
                 Thread thread = new Thread(() => Serve(client));
                 thread.IsBackground = true;
                 thread.Start();
