@@ -26,7 +26,9 @@ namespace ElreRia.UpgradePackage
                     ElreRia.UpgradePackage.Helpers.Utils.WriteErrorLog("Application.StartupPath" + Application.StartupPath);
                     // This must happen before the reboot, or setup would not resume afterwards.
                     SetRunItem();//将自己写入Run项当中，重启后继续安装受控
-                    InstallFramework();//安装.Net Framework 4.0；
+                    // Without the installer file nothing was installed, so there is no reboot and no
+                    // success message.
+                    if (!InstallFramework()) return;//安装.Net Framework 4.0；
                     Utilities.Restart();
                     MessageBox.Show("安装.net Framework 4.0成功，电脑马上重新启动", "提示", MessageBoxButtons.OK, MessageBoxIcon.Information);
                     // Keeps the process alive while the forced reboot started above takes effect.
@@ -72,7 +74,7 @@ namespace ElreRia.UpgradePackage
         /// <summary>
         /// 安装Framework4.0；
         /// </summary>
-        private static void InstallFramework()
+        private static bool InstallFramework()
         {
             string path = Utilities.GetApplicationFolder();
             // The installer is found relative to the running assembly's folder, not a fixed drive.
@@ -80,6 +82,7 @@ namespace ElreRia.UpgradePackage
             if (!File.Exists(file))
             {
                 MessageBox.Show(".net Framework 4.0安装文件不存在，请手工安装!");
+                return false;
             }
             else
             {
@@ -91,6 +94,7 @@ namespace ElreRia.UpgradePackage
                 pro.Start();
                 pro.WaitForExit();
             }
+            return true;
         }
         /// <summary>
         /// 输出加密狗错误信息

@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 using Microsoft.Win32;
@@ -25,6 +27,30 @@ namespace ElreRia.UpgradePackage.Tests
 
             policy.SetValue("30319", "30319-30319");
             Assert.True((bool)Invoke("CheckInstallFramework"));
+        }
+
+        [Fact]
+        public void MissingInstallerNeitherRebootsNorReportsSuccess()
+        {
+            Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\Microsoft\.NETFramework", false);
+            Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\RunOnce");
+            List<Form> answered = new List<Form>();
+            using (Timer answer = new Timer { Interval = 100 })
+            {
+                answer.Tick += delegate
+                {
+                    foreach (Form box in Application.OpenForms.Cast<Form>().ToList())
+                    {
+                        if (!answered.Contains(box)) answered.Add(box);
+                        box.DialogResult = DialogResult.OK;
+                    }
+                };
+                answer.Start();
+                typeof(Program).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { new string[0] });
+            }
+
+            // Only the install prompt and the missing-file message: no reboot, no success message.
+            Assert.Equal(2, answered.Count);
         }
 
         [Fact]
