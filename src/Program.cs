@@ -66,9 +66,9 @@ namespace ElreRia.UpgradePackage
         private static void SetRunItem()
         {
             // Needs an existing RunOnce key and write access to HKLM. The entry runs setup.exe
-            // with no arguments.
+            // with no arguments, its path quoted for a folder with spaces.
             RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\RunOnce", true);
-            key.SetValue("GRASP ERP", Application.StartupPath + "\\setup.exe");
+            key.SetValue("GRASP ERP", "\"" + Application.StartupPath + "\\setup.exe\"");
         }
 
         /// <summary>

@@ -60,9 +60,8 @@ namespace ElreRia.UpgradePackage
             {
                 Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.LocalMachine;
                 Microsoft.Win32.RegistryKey runKey = key.CreateSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\RunOnce");
-                // The argument stays inside the combined string, so the stored value reads like
-                // <folder>\Setup.exe -c.
-                string arguments = Path.Combine(Utilities.GetApplicationFolder(), "Setup.exe -c");
+                // The path is quoted, so a folder with spaces stays one path: "<folder>\Setup.exe" -c.
+                string arguments = "\"" + Path.Combine(Utilities.GetApplicationFolder(), "Setup.exe") + "\" -c";
 
                 runKey.SetValue("QuavoZa", arguments);
                 key.Close();

@@ -61,7 +61,7 @@ namespace ElreRia.UpgradePackage.Tests
                     .Invoke(form, new object[] { form, EventArgs.Empty });
             }
 
-            Assert.Equal(Path.Combine(Utilities.GetApplicationFolder(), "Setup.exe -c"), runOnce.GetValue("QuavoZa"));
+            Assert.Equal("\"" + Path.Combine(Utilities.GetApplicationFolder(), "Setup.exe") + "\" -c", runOnce.GetValue("QuavoZa"));
         }
     }
 }

@@ -61,7 +61,7 @@ namespace ElreRia.UpgradePackage.Tests
 
             Invoke("SetRunItem");
 
-            Assert.Equal(Application.StartupPath + "\\setup.exe", runOnce.GetValue("GRASP ERP"));
+            Assert.Equal("\"" + Application.StartupPath + "\\setup.exe\"", runOnce.GetValue("GRASP ERP"));
         }
     }
 }
