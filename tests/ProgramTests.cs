@@ -35,19 +35,27 @@ namespace ElreRia.UpgradePackage.Tests
             Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\Microsoft\.NETFramework", false);
             Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\RunOnce");
             List<Form> answered = new List<Form>();
-            using (Timer answer = new Timer { Interval = 100 })
+            // A thread of its own, as a started program has: an earlier Application.Exit leaves a
+            // quit message on the test thread that would end the message boxes at once.
+            System.Threading.Thread start = new System.Threading.Thread(delegate ()
             {
-                answer.Tick += delegate
+                using (Timer answer = new Timer { Interval = 100 })
                 {
-                    foreach (Form box in Application.OpenForms.Cast<Form>().ToList())
+                    answer.Tick += delegate
                     {
-                        if (!answered.Contains(box)) answered.Add(box);
-                        box.DialogResult = DialogResult.OK;
-                    }
-                };
-                answer.Start();
-                typeof(Program).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { new string[0] });
-            }
+                        foreach (Form box in Application.OpenForms.Cast<Form>().ToList())
+                        {
+                            if (!answered.Contains(box)) answered.Add(box);
+                            box.DialogResult = DialogResult.OK;
+                        }
+                    };
+                    answer.Start();
+                    typeof(Program).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { new string[0] });
+                }
+            });
+            start.SetApartmentState(System.Threading.ApartmentState.STA);
+            start.Start();
+            start.Join();
 
             // Only the install prompt and the missing-file message: no reboot, no success message.
             Assert.Equal(2, answered.Count);
