@@ -64,6 +64,7 @@ namespace ElreRia.UpgradePackage
                 string arguments = "\"" + Path.Combine(Utilities.GetApplicationFolder(), "Setup.exe") + "\" -c";
 
                 runKey.SetValue("QuavoZa", arguments);
+                runKey.Close();
                 key.Close();
                 return true;
             }

@@ -51,8 +51,8 @@ namespace ElreRia.UpgradePackage.Tests
         [Fact]
         public void RestartLaterRegistersSetupToResumeUnderTheProductLineTitle()
         {
-            RegistryKey runOnce = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\RunOnce");
-            runOnce.DeleteValue("QuavoZa", false);
+            string runOnce = @"SOFTWARE\Microsoft\Windows\CurrentVersion\RunOnce";
+            Registry.LocalMachine.CreateSubKey(runOnce).DeleteValue("QuavoZa", false);
 
             using (frmReady form = new frmReady())
             {
@@ -61,7 +61,7 @@ namespace ElreRia.UpgradePackage.Tests
                     .Invoke(form, new object[] { form, EventArgs.Empty });
             }
 
-            Assert.Equal("\"" + Path.Combine(Utilities.GetApplicationFolder(), "Setup.exe") + "\" -c", runOnce.GetValue("QuavoZa"));
+            Assert.Equal("\"" + Path.Combine(Utilities.GetApplicationFolder(), "Setup.exe") + "\" -c", Registry.LocalMachine.OpenSubKey(runOnce).GetValue("QuavoZa"));
         }
     }
 }
