@@ -55,6 +55,16 @@ namespace ElreRia.UpgradePackage
             _timer.Enabled = false;
         }
 
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing)
+            {
+                _timer.Dispose();
+                _brush.Dispose();
+            }
+            base.Dispose(disposing);
+        }
+
         private void _timer_Tick(object sender, EventArgs e)
         {
             _currentX += 10;
