@@ -245,6 +245,7 @@ namespace ElreRia.UpgradePackage
                 if (int.Parse(str1) < 2008)
                 {
                     rd.Close();
+                    conn.Close();
                     return false;
                 }
                 else
@@ -256,7 +257,9 @@ namespace ElreRia.UpgradePackage
             }
             catch
             {
-                // A failure to connect, query or parse counts as an unsupported server.
+                // A failure to connect, query or parse counts as an unsupported server. Closing
+                // the connection also ends an open reader.
+                conn.Close();
                 return false;
             }
         }
