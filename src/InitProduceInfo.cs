@@ -308,19 +308,20 @@ namespace ElreRia.UpgradePackage
             string enStr = System.Text.Encoding.Default.GetString(bytes, 0, length);
             string[] str = null;
             string server1 = enStr.Replace("Provider=SQLOLEDB.1;", "");
-            // Splitting on both ';' and '=' turns the text into alternating keys and values. For
-            // example, "Data Source=s;User ID=u" becomes ["Data Source","s","User ID","u"].
-            str = server1.Split(new char[] { ';', '=' });
+            // Splitting on ';' gives the "key=value" parts. Each is cut at its first '=' only, so
+            // a password holding '=' stays whole.
+            str = server1.Split(new char[] { ';' });
             string pwd = string.Empty;
             string server = string.Empty;
             string uid = string.Empty;
             for (int i = 0; i < str.Length; i++)
             {
+                string[] pair = str[i].Split(new char[] { '=' }, 2);
                 // Only the password key is trimmed before comparing. "user id" and "data source"
                 // must match exactly apart from case.
-                if (str[i].ToLower().Trim() == "password") pwd = str[i + 1];
-                if (str[i].ToLower() == "user id") uid = str[i + 1];
-                if (str[i].ToLower() == "data source") server = str[i + 1];
+                if (pair[0].ToLower().Trim() == "password") pwd = pair[1];
+                if (pair[0].ToLower() == "user id") uid = pair[1];
+                if (pair[0].ToLower() == "data source") server = pair[1];
             }
 
             string localstr;
