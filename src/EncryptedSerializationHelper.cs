@@ -57,19 +57,19 @@ namespace ElreRia.UpgradePackage
             if (string.IsNullOrEmpty(fileName))
                 throw new ArgumentNullException();
 
-            bool isSerializaticable = false;
+            bool isSerializable = false;
             // Only attributes declared on the runtime type itself are checked. A type without
             // [Serializable] is rejected before the file is touched.
             for (int i = 0; i < obj.GetType().GetCustomAttributes(false).Length; i++)
             {
                 if (obj.GetType().GetCustomAttributes(false)[i] is SerializableAttribute)
                 {
-                    isSerializaticable = true;
+                    isSerializable = true;
                     break;
                 }
             }
 
-            if (!isSerializaticable)
+            if (!isSerializable)
                 throw new ArgumentException("Serialization is not supported");
 
             RijndaelManaged aes = new RijndaelManaged();

@@ -268,7 +268,7 @@ namespace ElreRia.UpgradePackage
         /// 返回数据库连接字符串
         /// </summary>
         /// <returns></returns>
-        public static string GetConnerctionStr()
+        public static string GetConnectionStr()
         {
             // The file is read from beside the executable. If it is missing, the result is "" and
             // the static fields are left as they were.

@@ -123,7 +123,7 @@ namespace ElreRia.UpgradePackage
 
         #endregion
 
-        public static void stopIis()
+        public static void StopIIS()
         {
 
             try

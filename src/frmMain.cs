@@ -33,7 +33,7 @@ namespace ElreRia.UpgradePackage
             }
 
             InitProduceInfo.ProgramPath = txtProgramPath.Text.Trim();
-            if (InitProduceInfo.GetConnerctionStr() == string.Empty)
+            if (InitProduceInfo.GetConnectionStr() == string.Empty)
             {
                 Utilities.ShowAlert("无法连接数据库，或数据库的SQL Server版本低于2008");
                 return;
@@ -54,7 +54,7 @@ namespace ElreRia.UpgradePackage
         internal void worker_DoWork(object sender, DoWorkEventArgs e)
         {
             worker.ReportProgress(0, "正在停止IIS服务...");
-            Utilities.stopIis();
+            Utilities.StopIIS();
             worker.ReportProgress(0, "正在清理程序文件夹...");
             Utilities.ClearFolder(InitProduceInfo.ProgramPath);
             worker.ReportProgress(0, "正在复制新的程序文件...");

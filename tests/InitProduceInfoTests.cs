@@ -33,11 +33,11 @@ namespace ElreRia.UpgradePackage.Tests
         }
 
         [Fact]
-        public void GetConnerctionStrReadsDataBaseDatAndFillsTheFields()
+        public void GetConnectionStrReadsDataBaseDatAndFillsTheFields()
         {
             string file = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Script", "DataBase.dat");
             if (File.Exists(file)) File.Delete(file);
-            Assert.Equal("", InitProduceInfo.GetConnerctionStr());
+            Assert.Equal("", InitProduceInfo.GetConnectionStr());
 
             int port = StartServer(Version2008);
             byte[] text = Encoding.Default.GetBytes(
@@ -47,7 +47,7 @@ namespace ElreRia.UpgradePackage.Tests
             File.WriteAllBytes(file, text.Select(b => (byte)(b ^ 128)).Concat(Encoding.Default.GetBytes("\r\nrest")).ToArray());
 
             string expected = "server=127.0.0.1," + port + ";uid=sa;pwd=sa123";
-            Assert.Equal(expected, InitProduceInfo.GetConnerctionStr());
+            Assert.Equal(expected, InitProduceInfo.GetConnectionStr());
             Assert.Equal("127.0.0.1," + port, InitProduceInfo.server);
             Assert.Equal("sa", InitProduceInfo.uid);
             Assert.Equal("sa123", InitProduceInfo.pwd);
