@@ -20,19 +20,15 @@ namespace ElreRia.UpgradePackage
         static EncryptedSerializationHelper()
         {
             _ssIV = new SecureString();
-            string iv = "irRWMPG5BGAIjkFDLxPfow==";
-            for (int i = 0; i < iv.Length; i++)
+            for (int i = 0; i < _iv.Length; i++)
             {
-                char ss = iv[i];
-                _ssIV.AppendChar(ss);
+                _ssIV.AppendChar(_iv[i]);
             }
 
             _ssKey = new SecureString();
-            string key = "vri74qh0HwbUwwlqjV4BmFjaqir8ifpczVAFk2owIDc=";
-            for (int i = 0; i < key.Length; i++)
+            for (int i = 0; i < _key.Length; i++)
             {
-                char ss = key[i];
-                _ssKey.AppendChar(ss);
+                _ssKey.AppendChar(_key[i]);
             }
         }
 
@@ -91,11 +87,6 @@ namespace ElreRia.UpgradePackage
             {
                 BinaryFormatter bf = new BinaryFormatter();
                 bf.Serialize(CS, obj);
-
-            }
-            catch
-            {
-                throw;
             }
             finally
             {
@@ -115,8 +106,7 @@ namespace ElreRia.UpgradePackage
                     "File dose not exist!");
 
             RijndaelManaged aes = new RijndaelManaged();
-            // This reads the plain fields rather than the SecureStrings. They must hold the same
-            // values that Serialize uses.
+            // This reads the plain fields that the SecureStrings Serialize uses are filled from.
             aes.IV = Convert.FromBase64String(_iv);
             aes.Key = Convert.FromBase64String(_key);
 
@@ -128,10 +118,6 @@ namespace ElreRia.UpgradePackage
             {
                 BinaryFormatter BF = new BinaryFormatter();
                 return BF.Deserialize(CS);
-            }
-            catch
-            {
-                throw;
             }
             finally
             {

@@ -287,8 +287,7 @@ namespace ElreRia.UpgradePackage
             int length = bytes.Length;
             for (int i = 0; i < bytes.Length; i++)
             {
-                byte b = bytes[i];
-                if (13 == b)
+                if (13 == bytes[i])
                 {
                     length = i;
                     break;
@@ -297,20 +296,18 @@ namespace ElreRia.UpgradePackage
 
             for (int i = 0; i < length; i++)
             {
-                byte b = bytes[i];
                 // XOR with 128 flips the high bit of each byte, for example 0xD3 becomes 0x53.
                 // Bytes after the cut are left untouched.
-                bytes[i] = (byte)(b ^ 128);
+                bytes[i] = (byte)(bytes[i] ^ 128);
             }
 
             // This decodes with the system ANSI code page, so it must match the code page used
             // when the file was written.
             string enStr = System.Text.Encoding.Default.GetString(bytes, 0, length);
-            string[] str = null;
             string server1 = enStr.Replace("Provider=SQLOLEDB.1;", "");
             // Splitting on ';' gives the "key=value" parts. Each is cut at its first '=' only, so
             // a password holding '=' stays whole.
-            str = server1.Split(new char[] { ';' });
+            string[] str = server1.Split(new char[] { ';' });
             string pwd = string.Empty;
             string server = string.Empty;
             string uid = string.Empty;
@@ -330,7 +327,6 @@ namespace ElreRia.UpgradePackage
                 // The string is rebuilt in SqlClient form because the OLE DB provider part was
                 // removed above.
                 localstr = "server=" + server + ";uid=" + uid + ";pwd=" + pwd;
-                System.Data.SqlClient.SqlConnection conn = new System.Data.SqlClient.SqlConnection(localstr + ";database=master");
                 if (!InitProduceInfo.CheckSqlServerVersion(localstr)) return "";
 
                 // The static fields are filled only after the server passes the version check.

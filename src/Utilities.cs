@@ -112,12 +112,7 @@ namespace ElreRia.UpgradePackage
         {
             using (StreamReader reader = new StreamReader(s, Encoding.Default))
             {
-                string str = reader.ReadToEnd();
-                reader.Dispose();
-
-                string scriptVersion = str;
-
-                return scriptVersion;
+                return reader.ReadToEnd();
             }
         }
 
