@@ -106,7 +106,7 @@ namespace ElreRia.UpgradePackage
                     "File dose not exist!");
 
             RijndaelManaged aes = new RijndaelManaged();
-            // This reads the plain fields that the SecureStrings Serialize uses are filled from.
+            // This reads the plain fields. Serialize reads the SecureStrings filled from them.
             aes.IV = Convert.FromBase64String(_iv);
             aes.Key = Convert.FromBase64String(_key);
 
